@@ -21,6 +21,7 @@ namespace Expi40DbCommunicator
         public List<T> GetProductionData<T>(string sql) where T : new()
         {
             List<T> result = new List<T>();
+            var properties = typeof(T).GetProperties();
             using (SqliteCommand command = connection.CreateCommand())
             {
                 //SQLite has no table hints
@@ -32,7 +33,7 @@ namespace Expi40DbCommunicator
                         T item = new T();
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            var property = typeof(T).GetProperties().FirstOrDefault(p => string.Equals(p.Name, reader.GetName(i).Replace("_", ""), StringComparison.OrdinalIgnoreCase));
+                            var property = properties.FirstOrDefault(p => string.Equals(p.Name, reader.GetName(i).Replace("_", ""), StringComparison.OrdinalIgnoreCase));
                             property?.SetValue(item, Convert.ChangeType(reader.GetValue(i), property.PropertyType, CultureInfo.InvariantCulture));
                         }
 
