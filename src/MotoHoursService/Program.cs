@@ -78,7 +78,7 @@ namespace MotoHoursService
                 List<Statistics> statistics = new List<Statistics>();
                 historicalEndpoints.ForEach(he =>
                 {
-                    he.Nodes.ForEach(hn =>
+                    he.Nodes.Where(hn => plcOpcUaNodeSerializations.Any(r => r.Endpoint == he.Address && r.NodeId == hn.Id)).ToList().ForEach(hn =>
                     {
                         statistics.Add(
                             new Statistics()

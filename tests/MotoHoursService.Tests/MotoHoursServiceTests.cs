@@ -43,7 +43,7 @@ namespace MotoHoursService.Tests
                 var rows = new (string Node, string Value, int MinutesAgo)[]
                 {
                     ("Press", "True", 50), ("Press", "False", 40), ("Robot", "True", 30),
-                    ("Robot", "False", 10), ("Press", "True", 4), ("Press", "False", 2)
+                    ("Robot", "False", 10), ("Press", "True", 4), ("Press", "False", 2), ("Unlisted", "True", 1)
                 };
                 for (int i = 0; i < rows.Length; i++)
                 {
